@@ -1,0 +1,14 @@
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using FolderSync.Core;
+
+namespace FolderSync.Views;
+
+public partial class MainWindow : Window
+{
+    /// <summary>
+    /// Static and getter-only, so every window shares one history, never replaced.
+    /// </summary>
+    public static UndoHistory History { get; } = new();
+}

@@ -1,0 +1,13 @@
+namespace FolderSync.Core;
+
+/// <summary>
+/// This holds the comparison tree with both roots; only Elapsed can be set after creation.
+/// </summary>
+public sealed class CompareResult
+{
+    public required CompareNode Root { get; init; }
+    public required string LeftRoot { get; init; }
+    public required string RightRoot { get; init; }
+    public CompareMode Mode { get; init; }
+    public TimeSpan Elapsed { get; set; }
+}
