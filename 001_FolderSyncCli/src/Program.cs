@@ -163,8 +163,8 @@ internal static class Program
         // A null mode means the default. "changed" and "overwrite" are accepted as aliases.
         var mode = o.Mode?.ToLowerInvariant() switch
         {
-            null or "new" or "changed" => CopyMode.CopyNewAndChanged,
-            "all" or "overwrite" => CopyMode.CopyAll,
+            null or "new" or "changed" => CopyMode.NewAndChanged,
+            "all" or "overwrite" => CopyMode.OverwriteAll,
             "mirror" => CopyMode.Mirror,
             _ => throw new ArgumentException("Unknown copy mode '" + o.Mode + "'. Use new, all or mirror.")
         };
@@ -242,9 +242,9 @@ internal static class Program
             PrintErrors(progress, o);
             bool clean = summary.Errors == 0 && summary.VerifyFailures == 0;
             Console.WriteLine((clean ? "✓ " : "⚠ ") + summary);
-            // Items of kind Replaced were kept inside the target's own .FolderSync-Trash folder.
+            // Items of kind Backup were kept inside the target's own .FolderSync-Trash folder.
             // Otherwise, trashed items went to the system trash.
-            var replaced = summary.Undo.Trashed.Where(t => t.Kind == TrashKind.Replaced).ToList();
+            var replaced = summary.Undo.Trashed.Where(t => t.Kind == TrashKind.Backup).ToList();
             if (replaced.Count > 0)
                 Console.WriteLine($"  {replaced.Count:N0} replaced/deleted item(s) were saved in {Path.Join(target, ".FolderSync-Trash")}");
             else if (summary.Trashed > 0)
@@ -281,9 +281,9 @@ internal static class Program
     {
         var mode = o.Mode?.ToLowerInvariant() switch
         {
-            null or "smart" => CompareMode.SmartContent,
-            "fast" => CompareMode.TimeAndSize,
-            "exact" or "content" => CompareMode.FullContent,
+            null or "smart" => CompareMode.Smart,
+            "fast" => CompareMode.Fast,
+            "exact" or "content" => CompareMode.Exact,
             _ => throw new ArgumentException("Unknown compare mode '" + o.Mode + "'. Use fast, smart or exact.")
         };
         // The --list value is checked before any folder is touched.
@@ -321,6 +321,7 @@ internal static class Program
             var counts = Report.Count(result.Root);
             Console.WriteLine(Report.Describe(counts, mode) + " [" + Format.Duration(result.Elapsed) + "]");
             Report.LogResult(op, result, 1000);
+            op.Finish(Report.Describe(counts, mode), counts.Errors == 0);
             if (!o.Quiet && FolderSync.Core.Log.Enabled)
                 Console.WriteLine("  Log: " + FolderSync.Core.Log.CurrentFile);
 

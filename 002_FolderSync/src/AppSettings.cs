@@ -9,7 +9,7 @@ namespace FolderSync
     {
         public string LeftFolder { get; set; } = "";
         public string RightFolder { get; set; } = "";
-        public CompareMode CompareMode { get; set; } = CompareMode.PathAndSize;
+        public CompareMode CompareMode { get; set; } = CompareMode.Fast;
         public string Exclude { get; set; } = ".DS_Store; Thumbs.db; desktop.ini; ~$*";
         public CopyMode CopyMode { get; set; }
         public bool PreviewBeforeCopy { get; set; } = true;

@@ -1,7 +1,7 @@
 namespace FolderSync.Core;
 
 /// <summary>
-/// This holds the comparison tree with both roots; only Elapsed can be set after creation.
+/// This holds the comparison tree with both roots; only Elapsed and WarningCount can be set after creation.
 /// </summary>
 public sealed class CompareResult
 {
@@ -10,4 +10,6 @@ public sealed class CompareResult
     public required string RightRoot { get; init; }
     public CompareMode Mode { get; init; }
     public TimeSpan Elapsed { get; set; }
+    /// <summary>Files whose contents differ although size and date match; set by Copier.ValidateLinks.</summary>
+    public int WarningCount { get; set; }
 }

@@ -395,6 +395,23 @@ public static class Copier
         return undo;
     }
 
+    /// Marks the files whose contents differ although size and date match: possibly bad copies.
+    public static void ValidateLinks(CompareResult result)
+    {
+        var count = 0;
+        foreach (var n in result.Root.SelfAndDescendants())
+        {
+            // Only a content check tells such files apart, so this finds them in the modes that read contents.
+            if (n is { Status: ItemStatus.Different, Left: { IsDirectory: false } l, Right: { IsDirectory: false } r }
+                && l.Size == r.Size && FolderComparer.SameDate(l.LastWriteUtc, r.LastWriteUtc))
+            {
+                n.Note = "Content differs although size and date match — possibly a bad copy";
+                count++;
+            }
+        }
+        result.WarningCount = count;
+    }
+
     public static void DeleteFile(string path)
     {
         var attrs = File.GetAttributes(path);

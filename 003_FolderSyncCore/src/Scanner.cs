@@ -137,7 +137,7 @@ public static class Trash
                 }
 
                 if (ok)
-                    trashed.Add(new TrashedItem(path, isDir, OperatingSystem.IsMacOS() ? TrashKind.RecycleBin : TrashKind.XdgTrash, trashedPath, infoPath));
+                    trashed.Add(new TrashedItem(path, isDir, OperatingSystem.IsMacOS() ? TrashKind.RecycleBin : TrashKind.FreedesktopTrash, trashedPath, infoPath));
                 else
                     notMoved.Add((path, isDir));
             }

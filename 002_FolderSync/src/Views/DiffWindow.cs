@@ -105,7 +105,7 @@ public partial class DiffWindow : Window
             // The event must be cancelled before the await, because the handler returns to
             // Avalonia at that point. Closing resumes only through the explicit Close() below.
             e.Cancel = true;
-            if (await Dialogs.Confirm(this, "Unsaved changes", "Discard the unsaved changes?", "Discard", "Keep editing", dangerous: true))
+            if (await Dialogs.Confirm(this, "Unsaved changes", "Discard the unsaved changes?", "Discard", "Keep editing", danger: true))
             {
                 // Clearing both flags makes the Close() below re-enter this handler and pass
                 // straight through.
@@ -189,7 +189,7 @@ public partial class DiffWindow : Window
     private async Task ReloadAsync()
     {
         if ((_left.Dirty || _right.Dirty) &&
-            !await Dialogs.Confirm(this, "Reload", "Discard unsaved changes and reload both files from disk?", "Reload", "Cancel", dangerous: true))
+            !await Dialogs.Confirm(this, "Reload", "Discard unsaved changes and reload both files from disk?", "Reload", "Cancel", danger: true))
         {
             return;
         }
@@ -213,7 +213,7 @@ public partial class DiffWindow : Window
         if (await Task.Run(() => (leftExists && IsBinary(_leftPath)) || (rightExists && IsBinary(_rightPath))))
         {
             var extra = leftExists && rightExists
-                ? (await Task.Run(() => FolderComparer.FilesEqual(_leftPath, _rightPath))
+                ? (await Task.Run(() => FolderComparer.FilesEqual(_leftPath, _rightPath, default))
                     ? "✓ The binary files are byte-for-byte identical."
                     : "≠ The binary files are different.")
                 : "The file only exists on the " + (leftExists ? "left" : "right") + " side.";

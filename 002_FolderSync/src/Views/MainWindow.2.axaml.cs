@@ -55,7 +55,7 @@ public partial class MainWindow : Window
                     // when it holds a file there.
                     if (existing is not { IsDirectory: true }) { job.DirsToCreate.Add(Path.Join(dst, n.RelativePath)); affected.Add(n); }
                 }
-                else if (n.Status != ItemStatus.Same || existing == null)
+                else if (n.Status != ItemStatus.Identical || existing == null)
                 {
                     job.Files.Add(new FileCopy(
                         Path.Join(src, n.RelativePath),
@@ -92,7 +92,7 @@ public partial class MainWindow : Window
             if (!await Dialogs.Confirm(this, "Overwrite files?",
                     $"Copy {job.Files.Count:N0} file(s) ({Format.Size(job.Files.Sum(f => f.Size))}) from {SideName(from)} to {SideName(to)}?\n\n" +
                     $"{job.OverwriteCount:N0} existing file(s) on the {SideName(to)} side will be replaced. {mode}",
-                    "Copy", "Cancel", isDanger: !job.UseTrash))
+                    "Copy", "Cancel", danger: !job.UseTrash))
                 return;
         }
 
@@ -213,39 +213,9 @@ public partial class MainWindow : Window
         await RunOperationAsync("Undo", $"Undo \"{entry.Description}\" (from {entry.Time:yyyy-MM-dd HH:mm:ss})",
             new[] { "Will " + entry.Summary.Replace("\n", " ") }, (p, ct) => Task.Run(() =>
             {
-                foreach (var a in entry.Actions)
-                {
-                    // Cancellation is checked only between actions, so a single action always runs
-                    // to the end.
-                    ct.ThrowIfCancellationRequested();
-                    try
-                    {
-                        switch (a.Kind)
-                        {
-                            case UndoKind.Delete:
-                                Copier.DeleteSingle(a.Target);
-                                break;
-                            case UndoKind.Trash:
-                                // Trashed items are stored under their own name in the Stored
-                                // folder. TrimEnd makes a folder path with a trailing separator
-                                // give its name: "x/docs/" gives "docs", not "".
-                                Copier.DeleteSingle(Path.Combine(a.Stored!, Path.GetFileName(a.Target.TrimEnd(Path.DirectorySeparatorChar))));
-                                break;
-                            case UndoKind.Restore:
-                                var dst = a.Target;
-                                var src = Path.Combine(a.Stored!, Path.GetFileName(dst.TrimEnd(Path.DirectorySeparatorChar)));
-                                var parent = Path.GetDirectoryName(dst.TrimEnd(Path.DirectorySeparatorChar));
-                                // The parent may have been deleted since, so it is recreated
-                                // before copying back.
-                                if (!string.IsNullOrEmpty(parent)) Directory.CreateDirectory(parent);
-                                p.Report(new FileActionProgress(src, dst, 0));
-                                Copier.CopyEntry(src, dst, null, ct);
-                                break;
-                        }
-                    }
-                    catch (OperationCanceledException) { throw; }
-                    catch (Exception ex) { errors.Add($"{a.Target}: {ex.Message}"); Log.Error("Undo of " + a.Target, ex); }
-                }
+                // An undo runs to the end once started, so it never leaves an entry half reversed.
+                errors.AddRange(entry.Execute());
+                foreach (var problem in errors) p.ErrorMessage(problem);
                 return errors.Count == 0 ? "Undo finished OK." : $"Undo finished with {errors.Count} problem(s). See the log.";
             }, ct));
         RefreshPathsFromDisk(entry.AffectedPaths);
@@ -373,6 +343,14 @@ public partial class MainWindow : Window
         catch (Exception ex) { StatusText.Text = "Could not open file manager: " + ex.Message; }
     }
 
+    private async Task CopyPathAsync()
+    {
+        var paths = SelectedNodes().Select(n => n.RelativePath).ToList();
+        if (paths.Count == 0 || Clipboard is not { } clipboard) return;
+        await clipboard.SetTextAsync(string.Join(Environment.NewLine, paths));
+        StatusText.Text = paths.Count == 1 ? "Copied " + paths[0] : $"Copied {paths.Count:N0} relative paths";
+    }
+
     private async Task ExportReportAsync()
     {
         if (_result == null) return;
@@ -388,7 +366,7 @@ public partial class MainWindow : Window
         await using var stream = await file.OpenWriteAsync();
         // The byte-order mark lets spreadsheet programs read the file as UTF-8.
         await using var writer = new StreamWriter(stream, new System.Text.UTF8Encoding(true));
-        await writer.WriteAsync(Report.ToCsv(_result, includeSame: true));
+        await writer.WriteAsync(Report.ToCsv(_result, includeIdentical: true));
         StatusText.Text = "Report exported to " + file.Name;
     }
 

@@ -117,12 +117,12 @@ public partial class MainWindow : Window
         }
         add("Copy → right", async () => await CopySelectedAsync(Side.Left));
         add("Copy ← left", async () => await CopySelectedAsync(Side.Right));
-        add("Compare side by side", async () => await ShowDiffAsync());
+        add("Compare side by side", () => { OpenDiff(); return Task.CompletedTask; });
         menu.Items.Add(new Separator());
         add("Open left", async () => await OpenSelectedAsync(Side.Left));
         add("Open right", async () => await OpenSelectedAsync(Side.Right));
-        add("Show left in file manager", async () => await RevealAsync(Side.Left));
-        add("Show right in file manager", async () => await RevealAsync(Side.Right));
+        add("Show left in file manager", () => { RevealSelected(Side.Left); return Task.CompletedTask; });
+        add("Show right in file manager", () => { RevealSelected(Side.Right); return Task.CompletedTask; });
         add("Copy relative path", async () => await CopyPathAsync());
         menu.Items.Add(new Separator());
         add("Delete left…", async () => await DeleteSelectedAsync(Side.Left));

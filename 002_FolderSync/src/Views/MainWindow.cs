@@ -117,7 +117,7 @@ public partial class MainWindow : Window
 
     async Task CopyAllAsync()
     {
-        var folders = await GetFoldersAsync(comparing: false);
+        var folders = await GetFoldersAsync(rightMustExist: false);
         if (folders is null) return;
         var (a, b) = folders.Value;
 
@@ -192,7 +192,7 @@ public partial class MainWindow : Window
 
     async Task CompareAsync()
     {
-        var folders = await GetFoldersAsync(comparing: true);
+        var folders = await GetFoldersAsync(rightMustExist: true);
         if (folders is null) return;
         var (a, b) = folders.Value;
 
@@ -203,11 +203,11 @@ public partial class MainWindow : Window
 
         await RunOperationAsync("Compare", $"Compare / validate {a} ↔ {b}", details, async (p, ct) =>
         {
-            var result = await Task.Run(() => Comparer.CompareAsync(a, b, mode, filter, threads, p, ct), ct);
+            var result = await Task.Run(() => FolderComparer.CompareAsync(a, b, mode, filter, threads, p, ct), ct);
             Copier.ValidateLinks(result);
             if (result.WarningCount > 0) p.Warning($"{result.WarningCount} potentially bad copies recorded (different content despite same size and date).");
-            _op!.InterruptedReads(result);
-            _op.Describe(result.LeftRoot, result.RightRoot, mode, result.Root);
+            result.Elapsed = p.Stopwatch.Elapsed;
+            Report.LogResult(_op, result, 1000);
             // This runs after the awaited compare, back on the UI thread, so the result can be
             // assigned and the grid rebuilt directly.
             _result = result;

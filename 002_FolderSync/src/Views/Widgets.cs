@@ -77,6 +77,10 @@ public static class Converters
     public static readonly IValueConverter Indent =
         new FuncValueConverter<int, Thickness>(level => new Thickness(level * 18, 0, 0, 0));
 
+    /// <summary>The tree's expander glyph: pointing down while the folder is expanded.</summary>
+    public static readonly IValueConverter ExpanderGlyph =
+        new FuncValueConverter<bool, string>(expanded => expanded ? "▾" : "▸");
+
     /// <summary>
     /// New files and folders reuse the identical green, and overwrites use the differing orange.
     /// Every other action falls through to the error red.
@@ -90,6 +94,9 @@ public static class Converters
             _ => Palette.Error,
         });
 }
+
+/// <summary>What the preview says a planned item will do.</summary>
+public enum PreviewAction { NewFile, Overwrite, CreateFolder, Delete }
 
 /// <summary>One synchronization operation with a human-readable description.</summary>
 public sealed class PreviewItem : System.ComponentModel.INotifyPropertyChanged
