@@ -149,6 +149,13 @@ internal static class Program
             Console.Error.WriteLine("Cancelled.");
             return ExitCancelled;
         }
+        catch (ArgumentException ex)
+        {
+            // Folder and mode problems found after parsing are usage errors too.
+            Console.Error.WriteLine("Error: " + ex.Message);
+            Console.Error.WriteLine("Run 'fsync --help' for usage.");
+            return ExitUsage;
+        }
         catch (Exception ex)
         {
             Console.Error.WriteLine("Error: " + ex.Message);

@@ -27,9 +27,10 @@ public static partial class Log
     {
         get
         {
+            // DoNotVerify: the folders are created on the first write.
             if (OperatingSystem.IsWindows())
-                return Path.Join(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "FolderSync", "Logs");
-            var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+                return Path.Join(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "FolderSync", "Logs");
+            var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile, Environment.SpecialFolderOption.DoNotVerify);
             if (OperatingSystem.IsMacOS())
                 return Path.Join(home, "Library", "Logs", "FolderSync");
             return Path.Join(home, ".local", "state", "FolderSync", "logs");

@@ -6,7 +6,7 @@ namespace FolderSync.Core;
 /// </summary>
 public sealed class OperationLog : IDisposable
 {
-    private static readonly TimeSpan ProgressInterval = TimeSpan.FromSeconds(5);
+    private static readonly TimeSpan ProgressInterval = TimeSpan.FromSeconds(2);
 
     private readonly string _id = Guid.NewGuid().ToString("N")[..8];
     private readonly OperationProgress _progress;
