@@ -22,7 +22,7 @@ namespace FolderSync
         public int Threads { get; set; } = Math.Clamp(Environment.ProcessorCount, 4, 16);
         public List<string> RecentFolders { get; set; } = [];
 
-        static string FilePath => Path.Join(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "FolderSync", "settings.json");
+        static string FilePath => Path.Join(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "FolderSync", "settings.json");
 
         public static AppSettings Load()
         {

@@ -1,0 +1,142 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Headless;
+using Avalonia.Platform.Storage;
+using Avalonia.Headless.XUnit;
+using FolderSync.Core;
+using FolderSync.Views;
+
+namespace FolderSync.Tests;
+
+/// <summary>The desktop app's jobs, run through its real windows.</summary>
+public class AppTests
+{
+    private static MainWindow Open(Sandbox s, bool preview = false)
+    {
+        var w = new MainWindow();
+        w.SetFolders(s.P("L"), s.P("R"));
+        w.Find<CheckBox>("PreviewBox").IsChecked = preview;
+        w.Show();
+        return w;
+    }
+
+    private static List<CompareNode> Rows(MainWindow w) => w.Find<DataGrid>("ResultsGrid").ItemsSource!.Cast<CompareNode>().ToList();
+
+    private static void Compare(MainWindow w, int mode = 1)
+    {
+        w.Find<ComboBox>("CompareModeBox").SelectedIndex = mode;
+        w.Find<TextBlock>("StatusText").Text = "";
+        w.Click("CompareButton");
+        Ui.Until(() => w.Find<TextBlock>("StatusText").Text!.StartsWith("Compare finished"), "the compare");
+    }
+
+    [AvaloniaFact]
+    public void CompareShowsTheTreeFiltersAndWarnings()
+    {
+        using var s = new Sandbox();
+        s.Write("L/docs/a.txt", "abc"); s.Write("R/docs/a.txt", "xyz");
+        s.Write("L/docs/same.txt", "s"); s.Write("R/docs/same.txt", "s");
+        s.Write("L/left.txt", "l");
+        s.Write("R/right.txt", "r");
+        var w = Open(s);
+
+        Compare(w, mode: 0);
+        Assert.Equal(["left.txt", "right.txt"], Rows(w).Select(n => n.Name));
+        Assert.Contains("1 only left", w.Find<TextBlock>("SummaryText").Text);
+
+        Compare(w, mode: 2);
+        Assert.Equal(["docs", "left.txt", "right.txt"], Rows(w).Select(n => n.Name));
+        Assert.Contains("potentially bad copies", w.Find<TextBlock>("StatusText").Text);
+        Assert.Equal("≠ Different (1)", w.Find<ToggleButton>("ShowDifferent").Content);
+
+        w.Click("ExpandAllButton");
+        Assert.Equal(["docs", "a.txt", "left.txt", "right.txt"], Rows(w).Select(n => n.Name));
+        Assert.Contains("possibly a bad copy", Rows(w)[1].StatusText);
+        w.Find<ToggleButton>("ShowIdentical").IsChecked = true;
+        Assert.Equal(5, Rows(w).Count);
+        w.Find<ToggleButton>("ShowLeftOnly").IsChecked = false;
+        w.Find<TextBox>("SearchBox").Text = "a";
+        Ui.Until(() => Rows(w).Count == 3, "the name filter");
+        Assert.Equal(["docs", "a.txt", "same.txt"], Rows(w).Select(n => n.Name));
+        w.Find<ToggleButton>("FlatViewToggle").IsChecked = true;
+        Assert.Equal([Path.Join("docs", "a.txt"), Path.Join("docs", "same.txt")], Rows(w).Select(n => n.NameText));
+        w.Find<ToggleButton>("FlatViewToggle").IsChecked = false;
+        w.Click("CollapseAllButton");
+        Assert.Equal(["docs"], Rows(w).Select(n => n.Name));
+    }
+
+    [AvaloniaFact]
+    public void StartShowsTheFoldersKeepsTheSettingsAndReportsAnUnfinishedOperation()
+    {
+        using var s = new Sandbox();
+        // What a run killed in the middle of a copy leaves in the log.
+        Directory.CreateDirectory(Path.GetDirectoryName(Log.CurrentFile)!);
+        File.AppendAllText(Log.CurrentFile,
+            $"{DateTime.Now.AddMinutes(-5):yyyy-MM-dd HH:mm:ss.fff} [fsync 999999] INFO killed01 START copy: Copy /a → /b\n" +
+            $"{DateTime.Now.AddMinutes(-4):yyyy-MM-dd HH:mm:ss.fff} [fsync 999999] INFO killed01 PROGRESS Copying 3/9 files\n");
+
+        var w = Open(s);
+        Assert.Contains("Copying 3/9 files", Ui.Answer("did not finish", "Close"));
+        Assert.Equal(s.P("L"), w.Find<TextBox>("LeftPath").Text);
+        w.Find<ComboBox>("CompareModeBox").SelectedIndex = 2;
+        w.Find<ComboBox>("CopyModeBox").SelectedIndex = 1;
+        w.Find<TextBox>("ExcludeBox").Text = "*.tmp";
+        w.Find<NumericUpDown>("ThreadsBox").Value = 3;
+        w.Find<CheckBox>("VerifyBox").IsChecked = true;
+        w.Close();
+
+        var again = new MainWindow();
+        again.Show();
+        Assert.False(Ui.DialogOpen("did not finish"));
+        Assert.Equal(s.P("R"), again.Find<TextBox>("RightPath").Text);
+        Assert.Equal(2, again.Find<ComboBox>("CompareModeBox").SelectedIndex);
+        Assert.Equal(1, again.Find<ComboBox>("CopyModeBox").SelectedIndex);
+        Assert.Equal("*.tmp", again.Find<TextBox>("ExcludeBox").Text);
+        Assert.Equal(3, again.Find<NumericUpDown>("ThreadsBox").Value);
+        Assert.True(again.Find<CheckBox>("VerifyBox").IsChecked);
+        Assert.False(again.Find<CheckBox>("PreviewBox").IsChecked);
+        again.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task FoldersAreCheckedSwappedAndDropped()
+    {
+        using var s = new Sandbox();
+        s.Write("L/only-left.txt", "l");
+        s.Write("L/inner/x.txt", "x");
+        Directory.CreateDirectory(s.P("R"));
+        var w = Open(s);
+        var left = w.Find<TextBox>("LeftPath");
+        var right = w.Find<TextBox>("RightPath");
+
+        void Refused(string l, string r, string title)
+        {
+            left.Text = l;
+            right.Text = r;
+            w.Click("CompareButton");
+            Ui.Answer(title, "OK");
+        }
+        Refused("", s.P("R"), "Folders missing");
+        Refused(s.P("L"), s.P("missing"), "Folder not found");
+        Refused(s.P("L"), s.P("L") + "/", "Same folder");
+        Refused(s.P("L"), s.P("L/inner"), "Nested folders");
+
+        left.Text = "\"" + s.P("L") + "\"";
+        right.Text = s.P("R");
+        Compare(w);
+        Assert.Equal(ItemStatus.LeftOnly, Rows(w).Single(n => n.Name == "only-left.txt").Status);
+        w.Click("SwapButton");
+        Assert.Equal(s.P("R"), left.Text);
+        Assert.Equal(ItemStatus.RightOnly, Rows(w).Single(n => n.Name == "only-left.txt").Status);
+
+        // Two folders dropped on one zone fill both sides.
+        var drop = w.Find<Border>("LeftDrop");
+        var data = new Avalonia.Input.DataObject();
+        var folders = new[] { await w.StorageProvider.TryGetFolderFromPathAsync(s.P("R")), await w.StorageProvider.TryGetFolderFromPathAsync(s.P("L")) };
+        Assert.All(folders, Assert.NotNull);
+        data.Set(Avalonia.Input.DataFormats.Files, folders);
+        drop.RaiseEvent(new Avalonia.Input.DragEventArgs(Avalonia.Input.DragDrop.DropEvent, data, drop, new Point(10, 10), Avalonia.Input.KeyModifiers.None));
+        Assert.Equal((s.P("R"), s.P("L")), (left.Text, right.Text));
+    }
+}
