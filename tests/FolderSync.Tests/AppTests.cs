@@ -23,12 +23,19 @@ public class AppTests
 
     private static List<CompareNode> Rows(MainWindow w) => w.Find<DataGrid>("ResultsGrid").ItemsSource!.Cast<CompareNode>().ToList();
 
+    /// <summary>Does the action and waits for the operation's final status text.</summary>
+    private static void Run(MainWindow w, string status, Action act)
+    {
+        var text = w.Find<TextBlock>("StatusText");
+        text.Text = "";
+        act();
+        Ui.Until(() => text.Text!.StartsWith(status), status);
+    }
+
     private static void Compare(MainWindow w, int mode = 1)
     {
         w.Find<ComboBox>("CompareModeBox").SelectedIndex = mode;
-        w.Find<TextBlock>("StatusText").Text = "";
-        w.Click("CompareButton");
-        Ui.Until(() => w.Find<TextBlock>("StatusText").Text!.StartsWith("Compare finished"), "the compare");
+        Run(w, "Compare finished", () => w.Click("CompareButton"));
     }
 
     [AvaloniaFact]
@@ -138,5 +145,100 @@ public class AppTests
         data.Set(Avalonia.Input.DataFormats.Files, folders);
         drop.RaiseEvent(new Avalonia.Input.DragEventArgs(Avalonia.Input.DragDrop.DropEvent, data, drop, new Point(10, 10), Avalonia.Input.KeyModifiers.None));
         Assert.Equal((s.P("R"), s.P("L")), (left.Text, right.Text));
+    }
+
+    [AvaloniaFact]
+    public void CopyLeftToRightThroughThePreviewAndMirrorConfirmation()
+    {
+        using var s = new Sandbox();
+        s.Write("L/a.txt", "a");
+        s.Write("L/b.txt", "b");
+        s.Write("R/extra.txt", "e");
+        var w = Open(s, preview: true);
+        w.Find<ComboBox>("CopyModeBox").SelectedIndex = 2;
+
+        w.Click("CopyAllButton");
+        var preview = Ui.Window<PreviewWindow>();
+        var grid = preview.Find<DataGrid>("ItemsGrid");
+        Assert.Equal(3, grid.ItemsSource!.Cast<PreviewItem>().Count());
+        preview.Find<TextBox>("SearchBox").Text = "b.txt";
+        Ui.Until(() => grid.ItemsSource!.Cast<PreviewItem>().Count() == 1, "the preview filter");
+        preview.Click("ExcludeAllButton");
+        Assert.Contains("1 excluded by you", preview.Find<TextBlock>("SummaryText").Text);
+        Run(w, "Copy finished", () => preview.Click("StartButton"));
+        Assert.True(File.Exists(s.P("R/a.txt")));
+        Assert.False(File.Exists(s.P("R/b.txt")));
+        Assert.False(File.Exists(s.P("R/extra.txt")));
+
+        // Without the preview, mirror deletions are confirmed first; verify re-reads the copies.
+        s.Write("R/extra2.txt", "e");
+        w.Find<CheckBox>("PreviewBox").IsChecked = false;
+        w.Find<CheckBox>("VerifyBox").IsChecked = true;
+        Run(w, "Copy finished", () =>
+        {
+            w.Click("CopyAllButton");
+            Assert.Contains("extra2.txt", Ui.Answer("Mirror mode will move 1 item(s)", "Delete and copy"));
+        });
+        Assert.True(File.Exists(s.P("R/b.txt")));
+        Assert.False(File.Exists(s.P("R/extra2.txt")));
+        Assert.Contains("1 verified OK", w.Find<TextBlock>("SummaryText").Text);
+    }
+
+    [AvaloniaFact]
+    public async Task SelectedRowsAreCopiedDeletedAndUndone()
+    {
+        using var s = new Sandbox();
+        s.Write("L/docs/a.txt", "left a");
+        s.Write("R/docs/a.txt", "right a", DateTime.UtcNow);
+        s.Write("L/only.txt", "o");
+        var w = Open(s);
+        Compare(w);
+        var grid = w.Find<DataGrid>("ResultsGrid");
+
+        grid.SelectedItem = Rows(w).Single(n => n.Name == "only.txt");
+        Run(w, "Copy finished", () => w.Click("CopyToRightButton"));
+        Assert.True(File.Exists(s.P("R/only.txt")));
+        Assert.DoesNotContain("only.txt", Rows(w).Select(n => n.Name));
+
+        w.Click("ExpandAllButton");
+        grid.SelectedItem = Rows(w).Single(n => n.Name == "a.txt");
+        grid.ContextMenu!.Items.OfType<MenuItem>().Single(i => (string)i.Header! == "Copy relative path")
+            .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(MenuItem.ClickEvent));
+        Ui.Until(() => w.Find<TextBlock>("StatusText").Text!.StartsWith("Copied"), "the path on the clipboard");
+        Assert.Equal(Path.Join("docs", "a.txt"), await w.Clipboard!.GetTextAsync());
+
+        grid.Focus();
+        Run(w, "Copy finished", () =>
+        {
+            w.KeyPress(Avalonia.Input.Key.Left, Avalonia.Input.RawInputModifiers.Control);
+            Ui.Answer("Overwrite files?", "Copy");
+        });
+        Assert.Equal("right a", File.ReadAllText(s.P("L/docs/a.txt")));
+
+        w.Find<ToggleButton>("ShowIdentical").IsChecked = true;
+        grid.SelectedItem = Rows(w).Single(n => n.Name == "docs");
+        Run(w, "Moved 1 item(s)", () =>
+        {
+            w.Click("DeleteRightButton");
+            Ui.Answer("Move 1 item(s) from the right folder", "Move to Trash");
+        });
+        Assert.False(Directory.Exists(s.P("R/docs")));
+        Assert.Equal(ItemStatus.LeftOnly, Rows(w).Single(n => n.Name == "docs").Status);
+
+        Assert.StartsWith("Undo: Delete docs (right)", ToolTip.GetTip(w.Find<Button>("UndoButton")) as string);
+        Run(w, "Undo finished OK", () =>
+        {
+            w.KeyPress(Avalonia.Input.Key.Z, Avalonia.Input.RawInputModifiers.Control);
+            Ui.Answer("Undo \"Delete docs (right)\"", "Undo");
+        });
+        Assert.True(File.Exists(s.P("R/docs/a.txt")));
+        Assert.StartsWith("Undo: Copy a.txt → left", ToolTip.GetTip(w.Find<Button>("UndoButton")) as string);
+        Run(w, "Undo finished OK", () =>
+        {
+            w.Click("UndoButton");
+            Ui.Answer("Undo \"Copy a.txt → left\"", "Undo");
+        });
+        Assert.Equal("left a", File.ReadAllText(s.P("L/docs/a.txt")));
+        Assert.Equal(ItemStatus.Different, Rows(w).Single(n => n.Name == "a.txt").Status);
     }
 }

@@ -38,6 +38,7 @@ internal static class Ui
 
     public static void Press(this Button button)
     {
+        Dispatcher.UIThread.RunJobs();
         Assert.True(button.IsEffectivelyEnabled, button.Name + " is disabled");
         button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         Dispatcher.UIThread.RunJobs();
