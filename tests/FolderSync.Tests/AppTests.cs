@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Headless;
 using Avalonia.Platform.Storage;
+using Avalonia.VisualTree;
 using Avalonia.Headless.XUnit;
 using FolderSync.Core;
 using FolderSync.Views;
@@ -240,5 +241,156 @@ public class AppTests
         });
         Assert.Equal("left a", File.ReadAllText(s.P("L/docs/a.txt")));
         Assert.Equal(ItemStatus.Different, Rows(w).Single(n => n.Name == "a.txt").Status);
+    }
+
+    [AvaloniaFact]
+    public void ErrorsCancelExportAndTheLogMenu()
+    {
+        using var s = new Sandbox();
+        s.Write("L/a.txt", "a");
+        Directory.CreateDirectory(s.P("R"));
+        var w = Open(s, preview: true);
+
+        // A source file that disappears after planning gives an error.
+        w.Click("CopyAllButton");
+        var preview = Ui.Window<PreviewWindow>();
+        File.Delete(s.P("L/a.txt"));
+        Run(w, "Copy finished", () => preview.Click("StartButton"));
+        var errors = w.Find<Button>("ErrorsButton");
+        Assert.True(errors.IsVisible);
+        errors.Press();
+        Assert.Contains(s.P("L/a.txt"), Ui.Answer("Errors (1)", "Close"));
+
+        if (OperatingSystem.IsLinux())
+        {
+            // Opening a named pipe waits for a writer, which holds the copy while it is cancelled.
+            System.Diagnostics.Process.Start("mkfifo", [s.P("L/pipe")])!.WaitForExit();
+            w.Find<CheckBox>("PreviewBox").IsChecked = false;
+            foreach (var cancel in new Action[] { () => w.KeyPress(Avalonia.Input.Key.Escape, Avalonia.Input.RawInputModifiers.None), () => w.Click("CancelButton") })
+            {
+                Run(w, "Copy cancelled.", () =>
+                {
+                    w.Click("CopyAllButton");
+                    var opening = Task.Run(() => new FileStream(s.P("L/pipe"), FileMode.Open, FileAccess.Write));
+                    Ui.Until(() => opening.IsCompleted, "the copy to open the pipe");
+                    using var writer = opening.Result;
+                    cancel();
+                    writer.WriteByte(1);
+                });
+            }
+            Assert.False(File.Exists(s.P("R/pipe")));
+            File.Delete(s.P("L/pipe"));
+        }
+
+        Compare(w);
+        w.Click("ExportButton");
+
+        w.Click("LogButton");
+        var detailed = Log.Detailed;
+        Ui.Menu("Log every file");
+        Assert.NotEqual(detailed, Log.Detailed);
+        Assert.Equal("Detailed file logging is " + (Log.Detailed ? "on." : "off."), w.Find<TextBlock>("StatusText").Text);
+        Log.Detailed = false;
+    }
+
+    [AvaloniaFact]
+    public void DiffWindowNavigatesMergesEditsAndSaves()
+    {
+        using var s = new Sandbox();
+        s.Write("L/t.txt", "one\r\ntwo\r\nthree\r\n");
+        s.Write("R/t.txt", "one\n2\nthree\nfour");
+        s.Write("L/bin.dat", "\0a");
+        s.Write("R/bin.dat", "\0a");
+        var w = Open(s);
+        Compare(w);
+        var grid = w.Find<DataGrid>("ResultsGrid");
+        grid.SelectedItem = Rows(w).Single(n => n.Name == "t.txt");
+        w.Click("DiffButton");
+        var d = Ui.Window<DiffWindow>();
+        var count = d.Find<TextBlock>("CountText");
+        var lines = d.Find<ListBox>("Lines");
+        Ui.Until(() => count.Text == "2 differences", "the diff");
+        Assert.Equal(1, lines.SelectedIndex);
+        void Key(Avalonia.Input.Key key, Avalonia.Input.RawInputModifiers mods = Avalonia.Input.RawInputModifiers.None)
+        {
+            d.KeyPress(key, mods);
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        }
+        Key(Avalonia.Input.Key.F7);
+        Assert.Equal(3, lines.SelectedIndex);
+        Key(Avalonia.Input.Key.F7, Avalonia.Input.RawInputModifiers.Shift);
+        Assert.Equal(1, lines.SelectedIndex);
+
+        d.Click("TakeLeftButton");
+        Assert.Equal("1 difference", count.Text);
+        lines.SelectedIndex = 3;
+        Key(Avalonia.Input.Key.D, Avalonia.Input.RawInputModifiers.Control);
+        Assert.Equal("✓ No differences", count.Text);
+        Key(Avalonia.Input.Key.Z, Avalonia.Input.RawInputModifiers.Control);
+        Assert.Equal("1 difference", count.Text);
+        Key(Avalonia.Input.Key.Y, Avalonia.Input.RawInputModifiers.Control);
+        Assert.Equal("✓ No differences", count.Text);
+
+        // F2 opens the right line for editing; Enter applies.
+        lines.SelectedIndex = 0;
+        Key(Avalonia.Input.Key.F2);
+        Ui.Until(() => lines.GetVisualDescendants().OfType<TextBox>().Any(), "the line editor");
+        var editor = lines.GetVisualDescendants().OfType<TextBox>().Single();
+        editor.Text = "one  ";
+        editor.Focus();
+        Key(Avalonia.Input.Key.Enter);
+        Ui.Until(() => count.Text == "1 difference", "the edited line");
+        d.Find<CheckBox>("IgnoreWsBox").IsChecked = true;
+        Assert.Equal("✓ No differences", count.Text);
+        d.Find<CheckBox>("WrapBox").IsChecked = false;
+        Assert.Equal(3, lines.ItemCount);
+
+        d.Click("SaveRightButton");
+        Assert.Equal("one  \ntwo\nthree", s.Read("R/t.txt"));
+        Assert.StartsWith("Save t.txt (right)", MainWindow.History.Last!.Description);
+
+        // Unsaved edits are guarded when closing.
+        lines.SelectedIndex = 1;
+        Key(Avalonia.Input.Key.Enter, Avalonia.Input.RawInputModifiers.Control);
+        Ui.Until(() => lines.GetVisualDescendants().OfType<TextBox>().Any(), "the inserted line's editor");
+        lines.GetVisualDescendants().OfType<TextBox>().Single().Focus();
+        Key(Avalonia.Input.Key.Escape);
+        Assert.Equal(4, lines.ItemCount);
+        d.Close();
+        Ui.Answer("Discard the unsaved changes?", "Keep editing");
+        Assert.True(d.IsVisible);
+        var fileMenu = d.Find<Button>("MoreButton");
+        fileMenu.Flyout!.ShowAt(fileMenu);
+        Ui.Menu("Reload from disk");
+        Ui.Answer("Discard unsaved changes and reload", "Reload");
+        Ui.Until(() => lines.ItemCount == 3, "the reload");
+        fileMenu.Flyout!.ShowAt(fileMenu);
+        Ui.Menu("Copy whole file → right");
+        Ui.Answer("Overwrite", "Overwrite");
+        Ui.Until(() => count.Text == "✓ No differences", "the copied file");
+        Assert.Equal(s.Read("L/t.txt"), s.Read("R/t.txt"));
+        d.Close();
+
+        // The save and the copy are undone from the main window.
+        Run(w, "Undo finished OK", () => { w.Click("UndoButton"); Ui.Answer("Undo \"Copy t.txt → right\"", "Undo"); });
+        Run(w, "Undo finished OK", () => { w.Click("UndoButton"); Ui.Answer("Undo \"Save t.txt (right)\"", "Undo"); });
+        Assert.Equal("one\n2\nthree\nfour", s.Read("R/t.txt"));
+
+        w.Find<ToggleButton>("ShowIdentical").IsChecked = true;
+        grid.SelectedItem = Rows(w).Single(n => n.Name == "bin.dat");
+        w.Click("DiffButton");
+        var binary = Ui.Window<DiffWindow>();
+        Ui.Until(() => binary.Find<TextBlock>("MessageText").Text?.Contains("byte-for-byte identical") == true, "the binary message");
+        binary.Close();
+
+        s.Write("L/big.txt", new string('x', 31 << 20));
+        s.Write("R/big.txt", "x");
+        Compare(w);
+        grid.SelectedItem = Rows(w).Single(n => n.Name == "big.txt");
+        w.Click("DiffButton");
+        var big = Ui.Window<DiffWindow>();
+        Ui.Until(() => big.Find<TextBlock>("MessageText").Text?.Contains("This file is large") == true, "the size warning");
+        Assert.True(big.Find<Button>("LoadAnywayButton").IsVisible);
+        big.Close();
     }
 }

@@ -181,7 +181,9 @@ public class CliTests
         using var s = new Sandbox();
         MakeFifo(s.P("src/pipe"));
         using var running = s.Start("copy", "src", "dst", "--no-log");
-        using (var writer = new FileStream(s.P("src/pipe"), FileMode.Open, FileAccess.Write))
+        var opening = Task.Run(() => new FileStream(s.P("src/pipe"), FileMode.Open, FileAccess.Write));
+        Assert.True(opening.Wait(30_000), "fsync did not open the pipe");
+        using (var writer = opening.Result)
         {
             writer.WriteByte(1);
             writer.Flush();

@@ -13,11 +13,14 @@ namespace FolderSync.Tests;
 internal static class Ui
 {
     private static readonly List<Window> Opened = [];
+    private static readonly List<MenuItem> MenuItems = [];
 
     public static AppBuilder BuildAvaloniaApp()
     {
         Avalonia.Controls.Window.WindowOpenedEvent.AddClassHandler(typeof(Window), (s, _) => Opened.Add((Window)s!));
         Avalonia.Controls.Window.WindowClosedEvent.AddClassHandler(typeof(Window), (s, _) => Opened.Remove((Window)s!));
+        Control.LoadedEvent.AddClassHandler(typeof(MenuItem), (s, _) => MenuItems.Add((MenuItem)s!));
+        Control.UnloadedEvent.AddClassHandler(typeof(MenuItem), (s, _) => MenuItems.Remove((MenuItem)s!));
         return AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
     }
 
@@ -62,6 +65,15 @@ internal static class Ui
         dialog!.GetVisualDescendants().OfType<Button>().First(b => b.Content as string == button).Press();
         Until(() => !Opened.Contains(dialog), "the dialog to close");
         return text;
+    }
+
+    /// <summary>Clicks the shown menu entry whose header starts with the text.</summary>
+    public static void Menu(string header)
+    {
+        MenuItem? item = null;
+        Until(() => (item = MenuItems.LastOrDefault(m => (m.Header as string ?? "").TrimStart().StartsWith(header))) != null, "the menu entry " + header);
+        item!.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
     }
 
     public static bool DialogOpen(string textContains) => Opened.Any(w => Texts(w).Any(t => t.Contains(textContains)));

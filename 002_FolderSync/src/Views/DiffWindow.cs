@@ -90,7 +90,8 @@ public partial class DiffWindow : Window
         LoadAnywayButton.Click += async (_, _) => { _forceLoad = true; await LoadAsync(); };
 
         Lines.SelectionChanged += (_, _) => UpdateButtons();
-        Lines.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<DiffRow>((row, _) => BuildRow(row));
+        // A recycled container is cleared with a null item, which gets no row.
+        Lines.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<DiffRow>((row, _) => row is null ? null : BuildRow(row));
         Lines.ContextMenu = BuildLineMenu();
 
         MoreButton.Flyout = BuildFileMenu();
