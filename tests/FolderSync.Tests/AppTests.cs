@@ -138,6 +138,11 @@ public class AppTests
         Assert.Equal(s.P("R"), left.Text);
         Assert.Equal(ItemStatus.RightOnly, Rows(w).Single(n => n.Name == "only-left.txt").Status);
 
+        // The compared folders are offered again under ▾.
+        w.Click("RightRecent");
+        Ui.Menu(s.P("R"));
+        Assert.Equal(s.P("R"), right.Text);
+
         // Two folders dropped on one zone fill both sides.
         var drop = w.Find<Border>("LeftDrop");
         var data = new Avalonia.Input.DataObject();
@@ -162,6 +167,11 @@ public class AppTests
         var preview = Ui.Window<PreviewWindow>();
         var grid = preview.Find<DataGrid>("ItemsGrid");
         Assert.Equal(3, grid.ItemsSource!.Cast<PreviewItem>().Count());
+        grid.SelectedItem = grid.ItemsSource!.Cast<PreviewItem>().Single(i => i.RelativePath == "a.txt");
+        grid.Focus();
+        preview.KeyPress(Avalonia.Input.Key.Space, Avalonia.Input.RawInputModifiers.None);
+        Assert.Contains("1 excluded by you", preview.Find<TextBlock>("SummaryText").Text);
+        preview.KeyPress(Avalonia.Input.Key.Space, Avalonia.Input.RawInputModifiers.None);
         preview.Find<TextBox>("SearchBox").Text = "b.txt";
         Ui.Until(() => grid.ItemsSource!.Cast<PreviewItem>().Count() == 1, "the preview filter");
         preview.Click("ExcludeAllButton");
@@ -378,7 +388,8 @@ public class AppTests
 
         w.Find<ToggleButton>("ShowIdentical").IsChecked = true;
         grid.SelectedItem = Rows(w).Single(n => n.Name == "bin.dat");
-        w.Click("DiffButton");
+        grid.Focus();
+        w.KeyPress(Avalonia.Input.Key.Enter, Avalonia.Input.RawInputModifiers.None);
         var binary = Ui.Window<DiffWindow>();
         Ui.Until(() => binary.Find<TextBlock>("MessageText").Text?.Contains("byte-for-byte identical") == true, "the binary message");
         binary.Close();
