@@ -92,7 +92,7 @@ public class CliTests
     }
 
     [Fact]
-    public void DryRunChangesNothingAndVerifyRereads()
+    public void DryRunChangesNothingVerifyRereadsAndErrorsExitTwo()
     {
         using var s = new Sandbox();
         s.Write("src/a.txt", "a");
@@ -104,6 +104,15 @@ public class CliTests
         var verified = s.Fsync("copy", "src", "dst", "--verify");
         Assert.Equal(0, verified.Code);
         Assert.Contains("1 verified OK", verified.Out);
+
+        if (!OperatingSystem.IsLinux()) return;
+        // A socket is listed like a file but cannot be opened for reading.
+        using var socket = new System.Net.Sockets.Socket(System.Net.Sockets.AddressFamily.Unix, System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.Unspecified);
+        socket.Bind(new System.Net.Sockets.UnixDomainSocketEndPoint(s.P("src/socket")));
+        var failed = s.Fsync("copy", "src", "dst");
+        Assert.Equal(2, failed.Code);
+        Assert.Contains("1 error(s):", failed.Err);
+        Assert.Contains(s.P("src/socket"), failed.Err);
     }
 
     [Fact]
