@@ -386,6 +386,18 @@ public class AppTests
         Run(w, "Undo finished OK", () => { w.Click("UndoButton"); Ui.Answer("Undo \"Save t.txt (right)\"", "Undo"); });
         Assert.Equal("one\n2\nthree\nfour", s.Read("R/t.txt"));
 
+        // A file missing on one side is created by merging into it and saving.
+        s.Write("L/new.txt", "a\r\nb\r\n");
+        Compare(w);
+        grid.SelectedItem = Rows(w).Single(n => n.Name == "new.txt");
+        w.Click("DiffButton");
+        var created = Ui.Window<DiffWindow>();
+        Ui.Until(() => created.Find<TextBlock>("CountText").Text == "1 difference", "the one-sided diff");
+        created.Click("TakeLeftButton");
+        created.Click("SaveRightButton");
+        Assert.Equal(s.Read("L/new.txt"), s.Read("R/new.txt"));
+        created.Close();
+
         w.Find<ToggleButton>("ShowIdentical").IsChecked = true;
         grid.SelectedItem = Rows(w).Single(n => n.Name == "bin.dat");
         grid.Focus();
@@ -403,5 +415,24 @@ public class AppTests
         Ui.Until(() => big.Find<TextBlock>("MessageText").Text?.Contains("This file is large") == true, "the size warning");
         Assert.True(big.Find<Button>("LoadAnywayButton").IsVisible);
         big.Close();
+    }
+
+    [Fact]
+    public void TextDocWritesBackItsEncodingLineEndingAndFinalNewline()
+    {
+        using var s = new Sandbox();
+        byte[][] files =
+        [
+            [0xEF, 0xBB, 0xBF, (byte)'a', 13, 10, (byte)'b', 13, 10],
+            [(byte)'a', 10, 0xE9, (byte)'b'],
+            [0xFF, 0xFE, (byte)'a', 0, 10, 0],
+        ];
+        foreach (var bytes in files)
+        {
+            File.WriteAllBytes(s.P("in.txt"), bytes);
+            var doc = TextDoc.Load(s.P("in.txt"));
+            doc.WriteTo(s.P("out.txt"));
+            Assert.Equal(bytes, File.ReadAllBytes(s.P("out.txt")));
+        }
     }
 }
