@@ -53,7 +53,8 @@ public class AppTests
         Assert.Equal(["left.txt", "right.txt"], Rows(w).Select(n => n.Name));
         Assert.Contains("1 only left", w.Find<TextBlock>("SummaryText").Text);
 
-        Compare(w, mode: 2);
+        w.Find<ComboBox>("CompareModeBox").SelectedIndex = 2;
+        Run(w, "Compare finished", () => w.KeyPress(Avalonia.Input.Key.F5, Avalonia.Input.RawInputModifiers.None));
         Assert.Equal(["docs", "left.txt", "right.txt"], Rows(w).Select(n => n.Name));
         Assert.Contains("potentially bad copies", w.Find<TextBlock>("StatusText").Text);
         Assert.Equal("≠ Different (1)", w.Find<ToggleButton>("ShowDifferent").Content);
@@ -187,7 +188,7 @@ public class AppTests
         w.Find<CheckBox>("VerifyBox").IsChecked = true;
         Run(w, "Copy finished", () =>
         {
-            w.Click("CopyAllButton");
+            w.KeyPress(Avalonia.Input.Key.C, Avalonia.Input.RawInputModifiers.Control | Avalonia.Input.RawInputModifiers.Shift);
             Assert.Contains("extra2.txt", Ui.Answer("Mirror mode will move 1 item(s)", "Delete and copy"));
         });
         Assert.True(File.Exists(s.P("R/b.txt")));
