@@ -219,6 +219,9 @@ public class AppTests
         Ui.Until(() => w.Find<TextBlock>("StatusText").Text!.StartsWith("Copied"), "the path on the clipboard");
         Assert.Equal(Path.Join("docs", "a.txt"), await w.Clipboard!.GetTextAsync());
 
+        // Opening hands the file to the desktop, which the headless platform does not have.
+        Run(w, "Could not open " + s.P("R/docs/a.txt"), () => w.Click("OpenRightButton"));
+
         grid.Focus();
         Run(w, "Copy finished", () =>
         {
