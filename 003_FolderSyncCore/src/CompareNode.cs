@@ -101,6 +101,4 @@ public sealed class CompareNode : INotifyPropertyChanged
         if (PropertyChanged is not { } handler) return;
         foreach (var name in BoundProperties) handler(this, new PropertyChangedEventArgs(name));
     }
-
-    public override string ToString() => RelativePath;
 }

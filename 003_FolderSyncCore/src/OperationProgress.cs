@@ -114,9 +114,5 @@ public sealed class OperationProgress
     }
 
     /// <summary>A warning that is not an error: it goes into the operation's log.</summary>
-    public void Warning(string text)
-    {
-        if (Operation is { } op) op.Warn(text);
-        else Log.Info("WARNING " + text);
-    }
+    public void Warning(string text) => Operation?.Warn(text);
 }
