@@ -163,6 +163,7 @@ public static class Copier
         var toRemove = job.FilesToDelete.Concat(job.DirsToDelete)
             .Concat(job.DirsToCreate.Where(File.Exists)) // a folder that exists as a file is replaced
             .Concat(job.UseTrash ? files.Where(f => f.Overwrites && File.Exists(f.Target)).Select(f => f.Target) : Enumerable.Empty<string>())
+            .Distinct(Scanner.PathComparer) // a mirror lists a file that stands where a folder goes both for deletion and for replacing
             .ToList();
         if (toRemove.Count > 0)
         {

@@ -63,6 +63,13 @@ public class CoreTests
 
         var plain = await Copier.PlanFolderCopyAsync(s.P("src"), s.P("dst"), CopyMode.NewAndChanged, ExcludeFilter.None, new OperationProgress(), default);
         Assert.Equal(0, plain.DeleteCount);
+
+        // The file where the source has a folder is deleted once, with no false error.
+        mirror.UseTrash = false;
+        var summary = await Copier.ExecuteAsync(mirror, 2, new OperationProgress(), default);
+        Assert.Equal(0, summary.Errors);
+        Assert.Equal(3, summary.Deleted);
+        Assert.True(Directory.Exists(s.P("dst/was-file")));
     }
 
     [Theory]
