@@ -378,8 +378,12 @@ public class AppTests
         Ui.Menu("Reload from disk");
         Ui.Answer("Discard unsaved changes and reload", "Reload");
         Ui.Until(() => lines.ItemCount == 3, "the reload");
+        fileMenu.Flyout!.Hide();
+        lines.SelectedIndex = 1;
+        Key(Avalonia.Input.Key.D, Avalonia.Input.RawInputModifiers.Control);
         fileMenu.Flyout!.ShowAt(fileMenu);
         Ui.Menu("Copy whole file → right");
+        Ui.Answer("Discard unsaved changes and copy", "Discard");
         Ui.Answer("Overwrite", "Overwrite");
         Ui.Until(() => count.Text == "✓ No differences", "the copied file");
         Assert.Equal(s.Read("L/t.txt"), s.Read("R/t.txt"));

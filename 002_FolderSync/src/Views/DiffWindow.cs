@@ -874,6 +874,11 @@ public partial class DiffWindow : Window
             await Dialogs.Info(this, "Nothing to copy", "The source file does not exist.");
             return;
         }
+        if ((_left.Dirty || _right.Dirty) &&
+            !await Dialogs.Confirm(this, "Copy whole file", "Discard unsaved changes and copy the whole file?", "Discard", "Cancel", danger: true))
+        {
+            return;
+        }
         bool useTrash = _useTrash();
         // Confirmation is asked only when the destination exists, and marked dangerous when the
         // old version will not go to the trash.
