@@ -38,7 +38,7 @@ public static partial class Log
     }
 
     /// <summary>The file given to Init, or today's file in the log folder.</summary>
-    public static string CurrentFile => _file ?? Path.Join(Directory, $"FolderSync-{DateTime.Now:yyyy-MM-dd}.log");
+    public static string CurrentFile => _file ?? Path.Join(Directory, string.Create(CultureInfo.InvariantCulture, $"FolderSync-{DateTime.Now:yyyy-MM-dd}.log"));
 
     /// <summary>Names the program in each line; a null file means one file a day in the log folder.</summary>
     public static void Init(string appName, string? file)
@@ -58,7 +58,7 @@ public static partial class Log
     internal static void Write(string level, string tag, string message, bool flush)
     {
         if (!Enabled) return;
-        var line = $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} [{_app} {Environment.ProcessId}] {level} {tag} {message.ReplaceLineEndings(" ⏎ ")}";
+        var line = string.Create(CultureInfo.InvariantCulture, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} [{_app} {Environment.ProcessId}] {level} {tag} {message.ReplaceLineEndings(" ⏎ ")}");
         lock (Gate)
         {
             Pending.AppendLine(line);

@@ -543,7 +543,7 @@ public static class Trash
             string encoded = string.Join('/', originalRelative.Split('/').Select(Uri.EscapeDataString));
             // DeletionDate is written in local time without a zone.
             string infoContent = "[Trash Info]\nPath=" + encoded + "\nDeletionDate="
-                               + DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss") + "\n";
+                               + DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss", System.Globalization.CultureInfo.InvariantCulture) + "\n";
 
             // Name clashes get numbered names: "a.txt", then "a.txt.2", "a.txt.3". After 9999 the
             // item falls back to the backup folder.

@@ -169,18 +169,27 @@ public class CliTests
         s.Write("src/a.txt", "a");
         // Opening a named pipe waits for a writer, which holds the copy in the middle.
         MakeFifo(s.P("src/pipe"));
-        using (var running = s.Start("copy", "src", "dst", "-t", "1"))
+        // A locale whose times are written with dots still gets a log that the next start reads.
+        Environment.SetEnvironmentVariable("LC_ALL", "fi_FI.UTF-8");
+        try
         {
-            var deadline = DateTime.UtcNow.AddSeconds(30);
-            while (!LogText(s).Contains("PROGRESS Copying") && DateTime.UtcNow < deadline) Thread.Sleep(200);
-            running.Kill();
-            running.WaitForExit();
-        }
+            using (var running = s.Start("copy", "src", "dst", "-t", "1"))
+            {
+                var deadline = DateTime.UtcNow.AddSeconds(30);
+                while (!LogText(s).Contains("PROGRESS Copying") && DateTime.UtcNow < deadline) Thread.Sleep(200);
+                running.Kill();
+                running.WaitForExit();
+            }
 
-        var next = s.Fsync("compare", "src", "dst", "-x", "pipe");
-        Assert.Contains("Previous copy did not finish", next.Err);
-        Assert.Contains("src/pipe", next.Err);
-        Assert.DoesNotContain("did not finish", s.Fsync("compare", "src", "dst", "-x", "pipe").Err);
+            var next = s.Fsync("compare", "src", "dst", "-x", "pipe");
+            Assert.Contains("Previous copy did not finish", next.Err);
+            Assert.Contains("src/pipe", next.Err);
+            Assert.DoesNotContain("did not finish", s.Fsync("compare", "src", "dst", "-x", "pipe").Err);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("LC_ALL", null);
+        }
     }
 
     [Fact]
