@@ -106,16 +106,16 @@ internal static class Program
         }
 
         // These flags are set before Init and before the first entry is written.
-        FolderSync.Core.Log.Enabled = !options.NoLog;
-        FolderSync.Core.Log.Detailed = options.LogFiles;
-        FolderSync.Core.Log.Init("fsync", options.LogFile);
+        Log.Enabled = !options.NoLog;
+        Log.Detailed = options.LogFiles;
+        Log.Init("fsync", options.LogFile);
         // Arguments containing spaces are quoted so the logged command line can be pasted back. No
         // other characters are escaped.
-        FolderSync.Core.Log.Info("Command line: fsync " + string.Join(' ', args.Select(a => a.Contains(' ') ? "\"" + a + "\"" : a)), "-");
+        Log.Info("Command line: fsync " + string.Join(' ', args.Select(a => a.Contains(' ') ? "\"" + a + "\"" : a)), "-");
 
         // Runs that started but never finished are reported on standard error before the new run
         // begins.
-        foreach (FolderSync.Core.Log.OperationMarker interrupted in FolderSync.Core.Log.FindInterrupted())
+        foreach (Log.OperationMarker interrupted in Log.FindInterrupted())
         {
             Console.Error.WriteLine($"⚠ Previous {interrupted.Kind.ToLowerInvariant()} did not finish: \"{interrupted.Description}\" " +
                 $"(started {interrupted.Started:yyyy-MM-dd HH:mm}, last progress {interrupted.LastUpdate:yyyy-MM-dd HH:mm}: {interrupted.LastProgress})");
@@ -179,19 +179,18 @@ internal static class Program
         // The copy target may not exist yet. Compare, by contrast, requires both folders.
         var (source, target) = ValidateFolders(o, targetMustExist: false);
         var progress = new OperationProgress();
-        using var op = FolderSync.Core.OperationLog.Start("copy", $"Copy {source} → {target}" + (o.DryRun ? " (dry run)" : ""),
-            progress, FolderSync.Core.Log.CopyDetails(source, target, mode, o.Verify, !o.NoTrash, o.Threads, o.Exclude, "fsync command line"));
+        using var op = OperationLog.Start("copy", $"Copy {source} → {target}" + (o.DryRun ? " (dry run)" : ""),
+            progress, Log.CopyDetails(source, target, mode, o.Verify, !o.NoTrash, o.Threads, o.Exclude, "fsync command line"));
         try
         {
-            CopyJob copyJob;
+            CopyJob job;
             // The progress line is disposed before anything is printed, so the plan output starts
             // on a cleared line.
             using (ProgressLine.Start(progress, o))
-                copyJob = await Copier.PlanFolderCopyAsync(source, target, mode, new ExcludeFilter(o.Exclude), progress, ct);
-            var job = copyJob;
+                job = await Copier.PlanFolderCopyAsync(source, target, mode, new ExcludeFilter(o.Exclude), progress, ct);
             job.Verify = o.Verify;
             job.UseTrash = !o.NoTrash;
-            FolderSync.Core.Log.DescribeCopyJob(op, job);
+            Log.DescribeCopyJob(op, job);
 
             // A dry run returns before the deletion prompt and before any change. It exits 0 even
             // when deletions are planned.
@@ -224,8 +223,8 @@ internal static class Program
                     return ExitUsage;
                 }
                 // Only the first 20 items are listed, files before directories.
-                foreach (string dir in job.FilesToDelete.Concat(job.DirsToDelete).Take(20))
-                    Console.WriteLine("  - " + Path.GetRelativePath(target, dir));
+                foreach (string path in job.FilesToDelete.Concat(job.DirsToDelete).Take(20))
+                    Console.WriteLine("  - " + Path.GetRelativePath(target, path));
                 if (job.DeleteCount > 20)
                     Console.WriteLine($"  … and {job.DeleteCount - 20:N0} more");
                 Console.Write($"Delete {job.DeleteCount:N0} item(s) from the target {what}? [y/N] ");
@@ -253,12 +252,12 @@ internal static class Program
             // Otherwise, trashed items went to the system trash.
             var replaced = summary.Undo.Trashed.Where(t => t.Kind == TrashKind.Backup).ToList();
             if (replaced.Count > 0)
-                Console.WriteLine($"  {replaced.Count:N0} replaced/deleted item(s) were saved in {Path.Join(target, ".FolderSync-Trash")}");
+                Console.WriteLine($"  {replaced.Count:N0} replaced/deleted item(s) were saved in {Path.Join(target, Trash.BackupFolderName)}");
             else if (summary.Trashed > 0)
                 Console.WriteLine($"  {summary.Trashed:N0} replaced/deleted item(s) can be restored from the {Trash.Name}.");
             op.Finish(summary.ToString(), clean);
-            if (!o.Quiet && FolderSync.Core.Log.Enabled)
-                Console.WriteLine("  Log: " + FolderSync.Core.Log.CurrentFile);
+            if (!o.Quiet && Log.Enabled)
+                Console.WriteLine("  Log: " + Log.CurrentFile);
 
             // Verification failures take precedence: a run with both failed verifications and
             // errors exits 1, not 2.
@@ -300,8 +299,8 @@ internal static class Program
 
         var (left, right) = ValidateFolders(o, targetMustExist: true);
         var progress = new OperationProgress();
-        using var op = FolderSync.Core.OperationLog.Start("compare", $"Compare / validate {left} ↔ {right}",
-            progress, FolderSync.Core.Log.CompareDetails(left, right, mode, o.Threads, o.Exclude, "fsync command line"));
+        using var op = OperationLog.Start("compare", $"Compare / validate {left} ↔ {right}",
+            progress, Log.CompareDetails(left, right, mode, o.Threads, o.Exclude, "fsync command line"));
         try
         {
             CompareResult result;
@@ -329,8 +328,8 @@ internal static class Program
             Console.WriteLine(Report.Describe(counts, mode) + " [" + Format.Duration(result.Elapsed) + "]");
             Report.LogResult(op, result, 1000);
             op.Finish(Report.Describe(counts, mode), counts.Errors == 0);
-            if (!o.Quiet && FolderSync.Core.Log.Enabled)
-                Console.WriteLine("  Log: " + FolderSync.Core.Log.CurrentFile);
+            if (!o.Quiet && Log.Enabled)
+                Console.WriteLine("  Log: " + Log.CurrentFile);
 
             // Errors take precedence over differences, so an incomplete compare never reports
             // identical folders.

@@ -10,6 +10,6 @@ public sealed class CompareResult
     public required string RightRoot { get; init; }
     public CompareMode Mode { get; init; }
     public TimeSpan Elapsed { get; set; }
-    /// <summary>Files whose contents differ although size and date match; set by Copier.ValidateLinks.</summary>
+    /// <summary>Files whose contents differ although size and date match; set by Copier.MarkPossiblyBadCopies.</summary>
     public int WarningCount { get; set; }
 }

@@ -274,7 +274,7 @@ public static class Copier
         {
             progress.Phase = "Verifying";
             progress.ResetDone();
-            progress.SetTotals(succeeded.Count, succeeded.Sum(f => (long)f.Size));
+            progress.SetTotals(succeeded.Count, succeeded.Sum(f => f.Size));
             int verified = 0, failures = 0;
             await Parallel.ForEachAsync(succeeded, new ParallelOptions { MaxDegreeOfParallelism = Math.Max(1, threads), CancellationToken = ct }, async (f, token) =>
             {
@@ -397,7 +397,7 @@ public static class Copier
     }
 
     /// Marks the files whose contents differ although size and date match: possibly bad copies.
-    public static void ValidateLinks(CompareResult result)
+    public static void MarkPossiblyBadCopies(CompareResult result)
     {
         var count = 0;
         foreach (var n in result.Root.SelfAndDescendants())

@@ -198,8 +198,7 @@ public static class Trash
 
     public static string Describe(TrashedItem t)
     {
-        string where = t.Kind == TrashKind.Backup ? "backup folder (" + t.TrashPath + ")" : Trash.Name;
-        return where;
+        return t.Kind == TrashKind.Backup ? "backup folder (" + t.TrashPath + ")" : Trash.Name;
     }
 
     private static TrashedItem MoveToBackup(string path, bool isDir, string? root, string session)

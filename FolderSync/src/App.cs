@@ -20,7 +20,7 @@ namespace FolderSync
                 var args = desktop.Args;
                 // Only the first two arguments are used, as left and right folders; with fewer
                 // than two, none are set.
-                if (args != null && args.Length >= 2) win.SetFolders(desktop.Args[0], desktop.Args[1]);
+                if (args != null && args.Length >= 2) win.SetFolders(args[0], args[1]);
                 desktop.MainWindow = win;
             }
             base.OnFrameworkInitializationCompleted();

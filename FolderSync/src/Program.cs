@@ -16,8 +16,7 @@ namespace FolderSync
 
         public static AppBuilder BuildAvaloniaApp()
         {
-            AppBuilder builder = AppBuilder.Configure<App>().UsePlatformDetect().WithInterFont().LogToTrace();
-            return builder;
+            return AppBuilder.Configure<App>().UsePlatformDetect().WithInterFont().LogToTrace();
         }
     }
 }

@@ -36,7 +36,7 @@ public class CoreTests
         Assert.Equal(ItemStatus.Different, result.Root.Status);
 
         // Files whose content differs although size and date match are flagged as possibly bad copies.
-        Copier.ValidateLinks(result);
+        Copier.MarkPossiblyBadCopies(result);
         Assert.Equal(sameDateOtherContent == ItemStatus.Different ? 1 : 0, result.WarningCount);
 
         var counts = Report.Count(result.Root);

@@ -25,7 +25,7 @@ namespace FolderSync.Views
             var stack = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right, Children = { copy, close } };
             var grid = new Grid { Margin = new Thickness(12), RowDefinitions = new RowDefinitions("*,Auto"), Children = { box } };
             // The text box fills the star row and the buttons sit in the auto-sized second row.
-            Grid.SetRow(stack, 1); ((StackPanel)stack).Margin = new Thickness(0, 10, 0, 0); grid.Children.Add(stack);
+            Grid.SetRow(stack, 1); stack.Margin = new Thickness(0, 10, 0, 0); grid.Children.Add(stack);
             win.Content = grid;
             return win.ShowDialog(owner);
         }

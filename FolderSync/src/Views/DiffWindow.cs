@@ -377,7 +377,7 @@ public partial class DiffWindow : Window
         {
             Text = piece.Position?.ToString() ?? "",
             FontFamily = Mono, FontSize = 12, Foreground = Palette.LineNumber,
-            TextAlignment = TextAlignment.Right, Padding = new Avalonia.Thickness(0, 1, 8, 1),
+            TextAlignment = TextAlignment.Right, Padding = new Thickness(0, 1, 8, 1),
         };
         IBrush gutter = piece.Type switch
         {
@@ -403,7 +403,7 @@ public partial class DiffWindow : Window
     private TextBlock BuildText(DiffPiece piece, bool isLeft)
     {
         var tb = new TextBlock { FontFamily = Mono, FontSize = 12, TextWrapping = WrapBox.IsChecked == true ? TextWrapping.Wrap : TextWrapping.NoWrap,
-            Padding = new Avalonia.Thickness(4, 1), VerticalAlignment = VerticalAlignment.Top };
+            Padding = new Thickness(4, 1), VerticalAlignment = VerticalAlignment.Top };
         // Word highlighting applies only to modified lines with sub-pieces: changed words are
         // shown as removed on the left and added on the right.
         if (piece.Type == ChangeType.Modified && piece.SubPieces.Count > 0)
@@ -492,7 +492,7 @@ public partial class DiffWindow : Window
         {
             Text = original, FontFamily = Mono, FontSize = 12,
             AcceptsReturn = true, AcceptsTab = true, TextWrapping = TextWrapping.Wrap,
-            MinHeight = 0, Padding = new Avalonia.Thickness(3, 1), BorderThickness = new Avalonia.Thickness(1),
+            MinHeight = 0, Padding = new Thickness(3, 1), BorderThickness = new Thickness(1),
         };
         // Only one editor can be open at a time; BeginEdit returns while this is set.
         _editing = true;
@@ -527,12 +527,12 @@ public partial class DiffWindow : Window
         // line break; Shift+Enter is left to the box.
         box.AddHandler(InputElement.KeyDownEvent, (_, e) =>
         {
-            if (e.Key == Avalonia.Input.Key.Enter && !e.KeyModifiers.HasFlag(Avalonia.Input.KeyModifiers.Shift))
+            if (e.Key == Key.Enter && !e.KeyModifiers.HasFlag(KeyModifiers.Shift))
             {
                 e.Handled = true;
                 Finish(true);
             }
-            else if (e.Key == Avalonia.Input.Key.Escape)
+            else if (e.Key == Key.Escape)
             {
                 e.Handled = true;
                 Finish(false);
@@ -734,37 +734,37 @@ public partial class DiffWindow : Window
         StatusText.Text = $"Difference {target + 1} of {_blocks.Count}";
     }
 
-    private async void OnPreviewKeyDown(object? sender, Avalonia.Input.KeyEventArgs e)
+    private async void OnPreviewKeyDown(object? sender, KeyEventArgs e)
     {
         // The editor cells have their own key handling; everything below is for the diff itself.
         if (e.Source is TextBox)
         {
             return;
         }
-        bool alt = e.KeyModifiers.HasFlag(Avalonia.Input.KeyModifiers.Alt);
+        bool alt = e.KeyModifiers.HasFlag(KeyModifiers.Alt);
         // Meta counts as Ctrl, so Cmd works on macOS.
-        bool ctrl = e.KeyModifiers.HasFlag(Avalonia.Input.KeyModifiers.Control) || e.KeyModifiers.HasFlag(Avalonia.Input.KeyModifiers.Meta);
-        bool shift = e.KeyModifiers.HasFlag(Avalonia.Input.KeyModifiers.Shift);
+        bool ctrl = e.KeyModifiers.HasFlag(KeyModifiers.Control) || e.KeyModifiers.HasFlag(KeyModifiers.Meta);
+        bool shift = e.KeyModifiers.HasFlag(KeyModifiers.Shift);
         int selected = Lines.SelectedIndex;
 
         switch (e.Key)
         {
-            case Avalonia.Input.Key.F7: e.Handled = true; GoToDiff(shift ? -1 : 1); break;
-            case Avalonia.Input.Key.Down when alt: e.Handled = true; GoToDiff(1); break;
-            case Avalonia.Input.Key.Up when alt: e.Handled = true; GoToDiff(-1); break;
-            case Avalonia.Input.Key.Right when alt: e.Handled = true; TakeBlock(Side.Left); break;    // the left block is pushed to the right
-            case Avalonia.Input.Key.Left when alt: e.Handled = true; TakeBlock(Side.Right); break;
-            case Avalonia.Input.Key.F2: e.Handled = true; BeginEditAt(selected, _activeSide); break;
+            case Key.F7: e.Handled = true; GoToDiff(shift ? -1 : 1); break;
+            case Key.Down when alt: e.Handled = true; GoToDiff(1); break;
+            case Key.Up when alt: e.Handled = true; GoToDiff(-1); break;
+            case Key.Right when alt: e.Handled = true; TakeBlock(Side.Left); break;    // the left block is pushed to the right
+            case Key.Left when alt: e.Handled = true; TakeBlock(Side.Right); break;
+            case Key.F2: e.Handled = true; BeginEditAt(selected, _activeSide); break;
             // Edits land on the side the user clicked last (shown in the menu).
-            case Avalonia.Input.Key.Z when ctrl && shift: e.Handled = true; RedoEdit(); break;
-            case Avalonia.Input.Key.Z when ctrl: e.Handled = true; UndoEdit(); break;
-            case Avalonia.Input.Key.Y when ctrl: e.Handled = true; RedoEdit(); break;
+            case Key.Z when ctrl && shift: e.Handled = true; RedoEdit(); break;
+            case Key.Z when ctrl: e.Handled = true; UndoEdit(); break;
+            case Key.Y when ctrl: e.Handled = true; RedoEdit(); break;
             // Only dirty sides are saved, left before right.
-            case Avalonia.Input.Key.S when ctrl: e.Handled = true; if (_left.Dirty) await SaveAsync(Side.Left); if (_right.Dirty) await SaveAsync(Side.Right); break;
-            case Avalonia.Input.Key.Enter when ctrl: e.Handled = true; InsertLine(selected, _activeSide, below: true); break;
-            case Avalonia.Input.Key.D when ctrl: e.Handled = true; DeleteLine(selected, _activeSide); break;
+            case Key.S when ctrl: e.Handled = true; if (_left.Dirty) await SaveAsync(Side.Left); if (_right.Dirty) await SaveAsync(Side.Right); break;
+            case Key.Enter when ctrl: e.Handled = true; InsertLine(selected, _activeSide, below: true); break;
+            case Key.D when ctrl: e.Handled = true; DeleteLine(selected, _activeSide); break;
             // Closing still asks about unsaved edits.
-            case Avalonia.Input.Key.Escape: e.Handled = true; Close(); break;
+            case Key.Escape: e.Handled = true; Close(); break;
         }
     }
 

@@ -80,11 +80,11 @@ public partial class MainWindow : Window
         if (PreviewFirst)
         {
             var preview = new PreviewWindow(job, $"Copy → {SideName(to)}");
-            var okd = await preview.ShowAsync(this);
+            var previewed = await preview.ShowAsync(this);
             // A null result means the preview was cancelled, and an empty job means everything was
             // deselected. Otherwise the edited job from the preview replaces the planned one.
-            if (okd is null || okd.IsEmpty) return;
-            job = okd;
+            if (previewed is null || previewed.IsEmpty) return;
+            job = previewed;
         }
         else if (job.OverwriteCount > 0)
         {
@@ -327,8 +327,7 @@ public partial class MainWindow : Window
 
     private void RevealSelected(Side side)
     {
-        if (_result == null || ResultsGrid.SelectedItem is not CompareNode n) return;
-        var node = n;
+        if (_result == null || ResultsGrid.SelectedItem is not CompareNode node) return;
         while (node.Parent != null && MetaOf(node, side) == null) node = node.Parent;
         var target = node.Parent == null ? RootOf(side) : Path.Join(RootOf(side), node.RelativePath);
         try
@@ -354,8 +353,7 @@ public partial class MainWindow : Window
     private async Task ExportReportAsync()
     {
         if (_result == null) return;
-        var files = StorageProvider;
-        var file = await files.SaveFilePickerAsync(new FilePickerSaveOptions
+        var file = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
         {
             Title = "Export comparison report",
             SuggestedFileName = $"folder-compare-{DateTime.Now:yyyyMMdd-HHmmss}.csv",

@@ -204,7 +204,7 @@ public partial class MainWindow : Window
         await RunOperationAsync("Compare", $"Compare / validate {a} ↔ {b}", details, async (p, ct) =>
         {
             var result = await Task.Run(() => FolderComparer.CompareAsync(a, b, mode, filter, threads, p, ct), ct);
-            Copier.ValidateLinks(result);
+            Copier.MarkPossiblyBadCopies(result);
             if (result.WarningCount > 0) p.Warning($"{result.WarningCount} potentially bad copies recorded (different content despite same size and date).");
             result.Elapsed = p.Stopwatch.Elapsed;
             Report.LogResult(_op, result, 1000);

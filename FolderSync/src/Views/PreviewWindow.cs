@@ -62,11 +62,11 @@ public partial class PreviewWindow : Window
         foreach (ToggleButton tb in new[] { ShowNew, ShowOverwrite, ShowFolders, ShowDelete })
             tb.IsCheckedChanged += (_, _) => ApplyFilter();
         SearchBox.TextChanged += (_, _) => ApplyFilter();
-        IncludeAllButton.Click += (_, _) => SetShown(true);
-        ExcludeAllButton.Click += (_, _) => SetShown(false);
+        IncludeAllButton.Click += (_, _) => IncludeShown(true);
+        ExcludeAllButton.Click += (_, _) => IncludeShown(false);
         StartButton.Click += (_, _) => { _accepted = true; Close(); };
         CancelButton.Click += (_, _) => Close();
-        ItemsGrid.AddHandler(KeyDownEvent, OnGridKeyDown, Avalonia.Interactivity.RoutingStrategies.Tunnel);
+        ItemsGrid.AddHandler(KeyDownEvent, OnGridKeyDown, RoutingStrategies.Tunnel);
 
         // Folders starts unchecked in the layout, so folder rows begin hidden yet still included.
         ApplyFilter();
@@ -131,7 +131,7 @@ public partial class PreviewWindow : Window
         ItemsGrid.ItemsSource = _items.Where(Visible).ToList();
     }
 
-    private void SetShown(bool include)
+    private void IncludeShown(bool include)
     {
         // Same batching as the Space handler: one summary update after the loop.
         _suppressSummary = true;
@@ -173,13 +173,13 @@ public partial class PreviewWindow : Window
         int deletes = kept.Count(i => i.Action == PreviewAction.Delete);
         int folders = kept.Count(i => i.Action == PreviewAction.CreateFolder);
         // Counts excluded rows, not rows hidden by the filter.
-        int hidden = _items.Count - kept.Count;
+        int excluded = _items.Count - kept.Count;
 
         var parts = new List<string> { $"{files:N0} file(s) to copy ({Format.Size(bytes)})" };
         if (folders > 0) parts.Add($"{folders:N0} folder(s) to create");
         if (deletes > 0) parts.Add($"{deletes:N0} item(s) to delete");
         if (_job.Skipped > 0) parts.Add($"{_job.Skipped:N0} unchanged skipped");
-        if (hidden > 0) parts.Add($"{hidden:N0} excluded by you");
+        if (excluded > 0) parts.Add($"{excluded:N0} excluded by you");
         SummaryText.Text = string.Join(" · ", parts);
         // Starting is blocked when every row is excluded.
         StartButton.IsEnabled = kept.Count > 0;
