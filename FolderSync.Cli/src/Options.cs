@@ -1,5 +1,3 @@
-using FolderSync.Core;
-
 namespace FolderSync.Cli;
 
 /// <summary>Command-line options shared by all commands.</summary>

@@ -1,5 +1,3 @@
-using System.Collections.Concurrent;
-
 namespace FolderSync.Core;
 
 /// <summary>Compares two folder trees and produces the nested comparison list.</summary>

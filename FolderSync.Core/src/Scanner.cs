@@ -1,6 +1,5 @@
 using System.IO.Enumeration;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 
 
 namespace FolderSync.Core;

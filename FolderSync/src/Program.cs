@@ -1,6 +1,4 @@
 using Avalonia;
-using Avalonia.Controls.ApplicationLifetimes;
-using FolderSync.Core;
 
 namespace FolderSync
 {

@@ -1,6 +1,4 @@
 using Avalonia.Controls;
-using Avalonia.Input;
-using Avalonia.Interactivity;
 using FolderSync.Core;
 
 namespace FolderSync.Views;

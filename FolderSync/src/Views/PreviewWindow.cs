@@ -1,9 +1,7 @@
-using System.ComponentModel;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using Avalonia.Interactivity;
-using Avalonia.Markup.Xaml;
 using FolderSync.Core;
 
 namespace FolderSync.Views;

@@ -1,11 +1,6 @@
-using System.IO;
 using Avalonia;
-using Avalonia.Controls;
 using Avalonia.Data.Converters;
-using Avalonia.Layout;
 using Avalonia.Media;
-using Avalonia.Threading;
-using DiffPlex.DiffBuilder.Model;
 using FolderSync.Core;
 
 namespace FolderSync.Views;
