@@ -40,7 +40,7 @@ namespace FolderSync.Views
             var win = new Window { Title = title, SizeToContent = SizeToContent.WidthAndHeight, MinWidth = 380, MaxWidth = 720, CanResize = false, WindowStartupLocation = WindowStartupLocation.CenterOwner, ShowInTaskbar = false };
             var ok = new Button { Content = okText, IsDefault = true, MinWidth = 90, HorizontalContentAlignment = HorizontalAlignment.Center };
             // Danger dialogs paint OK red instead of using the accent class.
-            if (danger) { ok.Background = new SolidColorBrush(Color.Parse("#D93838"), 1.0); ok.Foreground = Brushes.White; }
+            if (danger) { ok.Background = Palette.Error; ok.Foreground = Brushes.White; }
             else ok.Classes.Add("accent");
             ok.Click += (_, _) => { result = true; win.Close(); };
             var buttons = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 16, 0, 0) };

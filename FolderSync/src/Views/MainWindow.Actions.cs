@@ -79,10 +79,10 @@ public partial class MainWindow : Window
         }
         else if (job.OverwriteCount > 0)
         {
-            var mode = job.UseTrash ? $"The old versions go to the {Trash.Name} (undo with Ctrl+Z)." : "They will be overwritten permanently.";
+            var oldVersions = job.UseTrash ? $"The old versions go to the {Trash.Name} (undo with Ctrl+Z)." : "They will be overwritten permanently.";
             if (!await Dialogs.Confirm(this, "Overwrite files?",
                     $"Copy {job.Files.Count:N0} file(s) ({Format.Size(job.Files.Sum(f => f.Size))}) from {SideName(from)} to {SideName(to)}?\n\n" +
-                    $"{job.OverwriteCount:N0} existing file(s) on the {SideName(to)} side will be replaced. {mode}",
+                    $"{job.OverwriteCount:N0} existing file(s) on the {SideName(to)} side will be replaced. {oldVersions}",
                     "Copy", "Cancel", danger: !job.UseTrash))
                 return;
         }
